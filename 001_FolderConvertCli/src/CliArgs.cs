@@ -53,7 +53,7 @@ internal sealed class CliArgs
     {
         var c = new CliArgs();
         // Setters run in command-line order, so when two flags set the same field the later one
-        // wins. For example, "--replace --delete-original" ends with DeletePermanently.
+        // wins. For example, "--replace --delete-original" ends with Delete.
         void Set(Action<ConvertOptions> fn) => c._setters.Add(fn);
 
         for (int i = 0; i < args.Length; i++)
@@ -112,13 +112,13 @@ internal sealed class CliArgs
                     { var v = Next().ToLowerInvariant() switch { "keep" => SubtitleMode.Keep, "extract" or "srt" => SubtitleMode.Extract, "both" or "keep+extract" => SubtitleMode.KeepAndExtract, "drop" or "none" => SubtitleMode.Drop, var s => throw new ArgumentException($"Invalid --subs '{s}' (keep, extract, both, drop)") }; Set(o => o.Subtitles = v); }
                     break;
                 case "-o" or "--out":
-                    { var dir = Path.GetFullPath(Next()); Set(o => { o.OutputLocation = OutputLocation.Custom; o.OutputFolder = dir; }); }
+                    { var dir = Path.GetFullPath(Next()); Set(o => { o.OutputLocation = OutputLocation.SeparateFolder; o.OutputFolder = dir; }); }
                     break;
                 case "--flat": Set(o => o.KeepFolderStructure = false); break;
                 case "--suffix": { var v = Next(); Set(o => o.FileNameSuffix = v); } break;
                 case "--existing": { var v = Enum<ExistingFileAction>(Next(), a); Set(o => o.ExistingFiles = v); } break;
-                case "--replace": Set(o => o.AfterSuccess = OriginalAction.MoveToRecycleBin); break;
-                case "--delete-original": Set(o => o.AfterSuccess = OriginalAction.DeletePermanently); break;
+                case "--replace": Set(o => o.AfterSuccess = OriginalAction.MoveToTrash); break;
+                case "--delete-original": Set(o => o.AfterSuccess = OriginalAction.Delete); break;
                 case "--no-dates": Set(o => o.PreserveDates = false); break;
                 case "--no-verify": Set(o => o.Verify = false); break;
                 case "--no-subfolders": Set(o => o.IncludeSubfolders = false); break;

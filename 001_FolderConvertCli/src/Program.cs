@@ -249,7 +249,7 @@ internal static class Program
             // the 500 ms. Non-interactive runs only wait here and draw nothing.
             await Task.WhenAny(run, Task.Delay(500));
             if (!interactive) continue;
-            var active = queue.Snapshot().Where(j => j.Status is JobStatus.Converting or JobStatus.Remuxing).ToList();
+            var active = queue.Snapshot().Where(j => j.Status is JobStatus.Running).ToList();
             if (active.Count == 0) continue;
             // n is shown one-based: with n = 2 and total = 5 the line starts with "[3/5]".
             var (overall, eta, n, total) = queue.Overall();
@@ -272,7 +272,7 @@ internal static class Program
 
         var jobs = queue.Snapshot();
         var done = jobs.Where(j => j.Status == JobStatus.Done).ToList();
-        var failed = jobs.Where(j => j.Status == JobStatus.Error).ToList();
+        var failed = jobs.Where(j => j.Status == JobStatus.Failed).ToList();
         var inB = done.Sum(j => j.SourceSize);
         var outB = done.Sum(j => j.OutputSize);
         Console.WriteLine();
@@ -295,15 +295,15 @@ internal static class Program
         var convert = jobs.Count(j => j.Plan is not null && j.Plan.Action == PlanAction.Convert);
         var remux = jobs.Count(j => j.Plan is not null && j.Plan.Action == PlanAction.Remux);
         var skip = jobs.Count(j => j.Status == JobStatus.Skipped);
-        var error = jobs.Count(j => j.Status == JobStatus.Error);
+        var error = jobs.Count(j => j.Status == JobStatus.Failed);
 
         if (!quiet)
         {
             foreach (var j in jobs)
             {
-                var mark = j.Status == JobStatus.Skipped ? "  skip " : j.Status == JobStatus.Error ? "  ERROR" : j.Plan?.Action == PlanAction.Remux ? "  remux" : "  conv ";
+                var mark = j.Status == JobStatus.Skipped ? "  skip " : j.Status == JobStatus.Failed ? "  ERROR" : j.Plan?.Action == PlanAction.Remux ? "  remux" : "  conv ";
                 Console.WriteLine($"{mark} {j.RelativePath}  [{j.Info?.Summary}]");
-                var detail = j.Status == JobStatus.Error ? j.Error : j.Plan?.Description;
+                var detail = j.Status == JobStatus.Failed ? j.Error : j.Plan?.Description;
                 // The output path is appended only for Convert and Remux plans.
                 Console.WriteLine($"        {detail}{(j.Plan is not null && j.Plan.Action is PlanAction.Convert or PlanAction.Remux ? "  → " + j.Plan.OutputPath : "")}");
                 foreach (var w in j.Warnings) Console.WriteLine("        ! " + w);
@@ -318,11 +318,11 @@ internal static class Program
         {
             JobStatus.Done => $"✓ {j.RelativePath}  {Format.Size(j.SourceSize)} → {Format.Size(j.OutputSize)} ({Format.SizeChange(j.SourceSize, j.OutputSize)})"
                               + (j.Started is { } s && j.Finished is { } f ? " in " + Format.Eta(f - s) : ""),
-            JobStatus.Error => "✗ " + j.RelativePath + ": " + j.Error,
+            JobStatus.Failed => "✗ " + j.RelativePath + ": " + j.Error,
             JobStatus.Cancelled => "– " + j.RelativePath + ": cancelled",
             _ => null
         };
-        // Statuses other than Done, Error and Cancelled print nothing when they finish.
+        // Statuses other than Done, Failed and Cancelled print nothing when they finish.
         if (line is null) return;
         // This blanks the progress line first so the result is not mixed into it. It is skipped
         // when output is redirected, because no progress line can be on screen.

@@ -61,7 +61,7 @@ public sealed class ConvertJob
     /// <summary>
     /// A job without a plan, or whose plan runs nothing, is never runnable.
     /// </summary>
-    public bool IsRunnable => !Excluded && Status is JobStatus.Ready or JobStatus.Queued && Plan?.Action is PlanAction.Reencode or PlanAction.Remux;
+    public bool IsRunnable => !Excluded && Status is JobStatus.Ready or JobStatus.Queued && Plan?.Action is PlanAction.Convert or PlanAction.Remux;
 
     /// <summary>
     /// Warnings, log and plan are kept here; RunAsync resets the warnings when the job runs again.

@@ -16,11 +16,11 @@ public sealed class ConvertOptions
     // --- audio ---
     public bool SmartCopy { get; set; } = true;           // copy audio when it already matches the target
     public bool SkipCompatible { get; set; } = true;      // do not compress what does not need it
-    public AudioTrackMode AudioTracks { get; set; } = AudioTrackMode.Best;
+    public AudioTrackMode AudioTracks { get; set; } = AudioTrackMode.All;
     /// <summary>
     /// Codes may be separated by semicolons, commas or spaces; LanguageList lowercases them.
     /// </summary>
-    public string AudioLanguages { get; set; } = "nld, dut, eng";   // for AudioTrackMode.OnlyLanguages; Dutch and English by default
+    public string AudioLanguages { get; set; } = "nld, dut, eng";   // for AudioTrackMode.Languages; Dutch and English by default
     public AudioChannels AudioChannels { get; set; } = AudioChannels.Keep;
     public int AudioBitrate { get; set; } = 160;          // kb/s
     public bool AddStereoTrack { get; set; } = false;     // add a stereo downmix track when the main audio is multichannel
@@ -30,7 +30,7 @@ public sealed class ConvertOptions
     public SubtitleMode Subtitles { get; set; } = SubtitleMode.Keep;
 
     // --- output ---
-    public OutputLocation OutputLocation { get; set; } = OutputLocation.Beside;
+    public OutputLocation OutputLocation { get; set; } = OutputLocation.NextToOriginal;
     public string OutputFolder { get; set; } = "";
     public bool KeepFolderStructure { get; set; } = true;
     public string FileNameSuffix { get; set; } = "";      // appended before the extension; empty = safe default when needed

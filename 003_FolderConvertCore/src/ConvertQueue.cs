@@ -178,7 +178,7 @@ public sealed class ConvertQueue
         try
         {
             await ResolveHardwareAsync(ct);
-            if (opt.HwAccel != HwAccel.Off) Log.Info("  hardware: " + (ResolvedHardware == HwAccel.None ? "none available, using CPU" : FFmpeg.HwName(ResolvedHardware)));
+            if (opt.HwAccel != HwAccel.None) Log.Info("  hardware: " + (ResolvedHardware == HwAccel.None ? "none available, using CPU" : FFmpeg.HwName(ResolvedHardware)));
             PlanAll();
             foreach (var j in Snapshot().Where(j => j.IsRunnable)) j.Status = JobStatus.Queued;
 

@@ -66,7 +66,7 @@ public sealed class Converter
 
             // If that hardware encoder isn't really there (older GPU, missing driver...), convert once more
             // the plain CPU way instead of failing the whole file.
-            if (!ok && plan.Hardware != HwEncoder.None && o.FallbackToSoftware && replanWithoutHardware is not null && !ct.IsCancellationRequested)
+            if (!ok && plan.Hardware != HwAccel.None && o.FallbackToSoftware && replanWithoutHardware is not null && !ct.IsCancellationRequested)
             {
                 Log.Warn($"  {FFmpeg.HwName(plan.Hardware)} failed ({error}) — retrying with the software encoder");
                 job.Warnings.Add(FFmpeg.HwName(plan.Hardware) + " failed, converted with the CPU instead");
@@ -75,7 +75,7 @@ public sealed class Converter
                 job.Plan = plan;
                 // The software replan may choose an action that runs nothing, so ok stays false
                 // and the first error is reported.
-                if (plan.Action is PlanAction.Reencode or PlanAction.Remux)
+                if (plan.Action is PlanAction.Convert or PlanAction.Remux)
                     (ok, error) = await RunFFmpegAsync(job, plan, ct);
             }
 
@@ -309,9 +309,9 @@ public sealed class Converter
 
         if (o.PreserveDates) TrySetTimes(plan.OutputPath, srcTimes.Item1, srcTimes.Item2);
 
-        // The original is removed only after the new file is in place; KeepBoth leaves it
+        // The original is removed only after the new file is in place; Keep leaves it
         // untouched.
-        if (!plan.ReplacesSource && o.AfterSuccess != OriginalAction.KeepBoth && File.Exists(job.SourcePath))
+        if (!plan.ReplacesSource && o.AfterSuccess != OriginalAction.Keep && File.Exists(job.SourcePath))
         {
             TrashOrDelete(job.SourcePath, job.SourceRoot, useTrash: o.AfterSuccess == OriginalAction.MoveToTrash);
             Log.Info("  original " + (o.AfterSuccess == OriginalAction.MoveToTrash ? "moved to " + Trash.Name : "deleted") + ": " + job.SourcePath);

@@ -183,7 +183,7 @@ public static class Planner
         if (PathUtil.Same(target, source))
         {
             // Converting in place into the same format: the new file replaces the original.
-            if (o.AfterSuccess != AfterSuccess.KeepOriginal) replacesSource = true;
+            if (o.AfterSuccess != OriginalAction.Keep) replacesSource = true;
             else target = Path.Join(dir, Path.GetFileNameWithoutExtension(source) + o.FileNameSuffix + " (converted)" + ext);
         }
         return target;
@@ -332,7 +332,7 @@ public static class Planner
         // ---- subtitles ----
         var sourceSubs = info.Subtitles.ToList();
         var subPlan = new List<(StreamInfo stream, string action)>();
-        var wantsText = o.Subtitles is SubtitleMode.KeepAndExtract or SubtitleMode.ExtractToFile;
+        var wantsText = o.Subtitles is SubtitleMode.KeepAndExtract or SubtitleMode.Extract;
         var sidecarRequested = wantsText;
         var wantsKeep = o.Subtitles is SubtitleMode.Keep or SubtitleMode.KeepAndExtract;
         var sidecarSources = new List<StreamInfo>();
@@ -346,7 +346,7 @@ public static class Planner
             // can't be extracted that way, so in MKV they are kept in the output instead.
             if (sidecarRequested && s.IsTextSubtitle) sidecarSources.Add(s);
             // A subtitle is kept when keeping is requested, or when extracting into MKV and it is
-            // a picture subtitle. In ExtractToFile mode for other containers, picture subs are
+            // a picture subtitle. In Extract mode for other containers, picture subs are
             // skipped without being counted as dropped.
             if (!(wantsKeep || (sidecarRequested && !s.IsTextSubtitle && container == Container.Mkv))) continue;
             // Subtitles the target container can't hold (PGS/VobSub → MP4/MOV;
@@ -554,9 +554,9 @@ public static class Planner
 
         // ---- subtitles ----
         var sOut = 0;
-        foreach (var (s, action) in subPlan)
+        foreach (var (s, subAction) in subPlan)
         {
-            args.AddRange(["-map", $"0:{s.Index}", $"-c:s:{sOut}", action]);
+            args.AddRange(["-map", $"0:{s.Index}", $"-c:s:{sOut}", subAction]);
             sOut++;
         }
 
