@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using FolderConvert.Core;
@@ -53,12 +54,12 @@ public partial class MainWindow
             return command is null ? Task.CompletedTask : TopLevel.GetTopLevel(this)!.Clipboard!.SetTextAsync(command);
         });
         menu.Items.Add(new Separator());
-        Add("Select (convert)", () => { SelectedRows().ForEach(r => r.Job.Selected = true); Refresh(); return Task.CompletedTask; });
-        Add("Deselect (skip)", () => { SelectedRows().ForEach(r => r.Job.Selected = false); Refresh(); return Task.CompletedTask; });
-        Add("Convert again / retry", () => { SelectedRows().ForEach(r => r.Job.ResetForRetry()); Refresh(); return Task.CompletedTask; });
+        Add("Select (convert)", () => { SelectedRows().ForEach(r => r.Include = true); Tick(); return Task.CompletedTask; });
+        Add("Deselect (skip)", () => { SelectedRows().ForEach(r => r.Include = false); Tick(); return Task.CompletedTask; });
+        Add("Convert again / retry", () => { SelectedRows().ForEach(r => r.Job.ResetForRetry()); Tick(); return Task.CompletedTask; });
         Add("Remove from list", () =>
         {
-            _queue?.RemoveWhere(r => r.Job.Selected);
+            RemoveSelected();
             return Task.CompletedTask;
         });
 

@@ -697,7 +697,7 @@ public partial class MainWindow : Window
             Width = new DataGridLength(34),
             CanUserSort = false,
             CanUserResize = false,
-            CellTemplate = CellTemplate(XamlClosure_1.Build_1),
+            CellTemplate = new ConvertToggleFactory(),
         });
         queueGrid.Columns.Add(new DataGridTemplateColumn
         {
@@ -705,7 +705,7 @@ public partial class MainWindow : Window
             Width = new DataGridLength(2, DataGridLengthUnitType.Star),
             MinWidth = 200,
             SortMemberPath = "FileName",
-            CellTemplate = CellTemplate(XamlClosure_1.Build_2),
+            CellTemplate = new FileNameCellFactory(),
         });
         // Sorts by a different property than the one displayed, so the order follows that property
         // and not the text shown. ReflectionBinding resolves the property name at runtime, so a

@@ -67,6 +67,72 @@ public partial class MainWindow
         };
     }
 
+    /// <summary>Fills every option control and connects it to its option, both ways.</summary>
+    private void SetupOptionControls()
+    {
+        PresetBox.ItemsSource = Preset.All.Select(p => p.Name).Append("Custom combination").ToList();
+        PresetBox.SelectionChanged += OnPresetChanged;
+
+        Combo(ContainerBox, [(Container.Mp4, "MP4"), (Container.Mkv, "MKV"), (Container.Mov, "MOV"), (Container.WebM, "WebM")],
+              o => o.Container, (o, v) => o.Container = v);
+        Combo(VideoBox, System.Enum.GetValues<VideoCodec>().Select(c => (c, Planner.DisplayName(c))).ToArray(),
+              o => o.VideoCodec, (o, v) => o.VideoCodec = v);
+        Combo(AudioBox, System.Enum.GetValues<AudioCodec>().Select(c => (c, Planner.DisplayName(c))).ToArray(),
+              o => o.AudioCodec, (o, v) => o.AudioCodec = v);
+        Combo(QualityBox, [(Quality.Best, "Best (large files)"), (Quality.High, "High (recommended)"), (Quality.Balanced, "Balanced"),
+                           (Quality.Small, "Small"), (Quality.Smallest, "Smallest")],
+              o => o.Quality, (o, v) => o.Quality = v);
+        Combo(SpeedBox, [(EncoderSpeed.Fastest, "Fastest"), (EncoderSpeed.Fast, "Fast"), (EncoderSpeed.Balanced, "Balanced"),
+                         (EncoderSpeed.Slow, "Slow"), (EncoderSpeed.Slowest, "Slowest")],
+              o => o.Speed, (o, v) => o.Speed = v);
+        Combo(ResolutionBox, [(0, "Keep the original size"), (2160, "At most 2160p (4K)"), (1440, "At most 1440p"), (1080, "At most 1080p (Full HD)"),
+                              (720, "At most 720p"), (576, "At most 576p"), (480, "At most 480p")],
+              o => o.MaxResolution, (o, v) => o.MaxResolution = v);
+        Combo(HardwareBox, System.Enum.GetValues<HwAccel>().Select(h => (h, FFmpeg.HwName(h))).ToArray(),
+              o => o.HwAccel, (o, v) => o.HwAccel = v);
+
+        Combo(AudioTracksBox, [(AudioTrackMode.All, "All tracks"), (AudioTrackMode.First, "Only the main track"), (AudioTrackMode.Languages, "Only these languages")],
+              o => o.AudioTracks, (o, v) => o.AudioTracks = v);
+        Text(LanguagesBox, o => o.AudioLanguages, (o, v) => o.AudioLanguages = v);
+        Combo(ChannelsBox, [(AudioChannels.Keep, "Keep"), (AudioChannels.Max51, "At most 5.1"), (AudioChannels.Stereo, "Stereo")],
+              o => o.AudioChannels, (o, v) => o.AudioChannels = v);
+        Combo(BitrateBox, new[] { 96, 128, 160, 192, 256, 320 }.Select(b => (b, $"{b} kb/s")).ToArray(),
+              o => o.AudioBitrate, (o, v) => o.AudioBitrate = v);
+        Combo(SubtitlesBox, [(SubtitleMode.Keep, "Keep in the video"), (SubtitleMode.Extract, "Save as .srt files"),
+                             (SubtitleMode.KeepAndExtract, "Keep and save as .srt"), (SubtitleMode.Drop, "Remove")],
+              o => o.Subtitles, (o, v) => o.Subtitles = v);
+        Check(AddStereoBox, o => o.AddStereoTrack, (o, v) => o.AddStereoTrack = v);
+        Check(SmartCopyBox, o => o.SmartCopy, (o, v) => o.SmartCopy = v);
+        Check(SkipCompatibleBox, o => o.SkipCompatible, (o, v) => o.SkipCompatible = v);
+
+        NextToOriginalRadio.IsCheckedChanged += OnNextToOriginalChecked;
+        SeparateFolderRadio.IsCheckedChanged += OnSeparateFolderChecked;
+        OutputBrowseButton.Click += OnOutputBrowseClicked;
+        OutputRecentButton.Click += OnOutputRecentClicked;
+        _uiFromOptions.Add(UpdateOutputRadios);
+        Text(OutputFolderBox, o => o.OutputFolder, (o, v) => o.OutputFolder = v);
+        Check(KeepStructureBox, o => o.KeepFolderStructure, (o, v) => o.KeepFolderStructure = v);
+        Text(SuffixBox, o => o.FileNameSuffix, (o, v) => o.FileNameSuffix = v);
+        Combo(ExistingBox, [(ExistingFileAction.Skip, "Skip the file"), (ExistingFileAction.Overwrite, "Replace it"), (ExistingFileAction.Rename, "Save under a new name")],
+              o => o.ExistingFiles, (o, v) => o.ExistingFiles = v);
+        Combo(OriginalBox, [(OriginalAction.Keep, "Keep the original"), (OriginalAction.MoveToTrash, $"Move original to {Trash.Name}"),
+                            (OriginalAction.Delete, "Delete the original permanently")],
+              o => o.AfterSuccess, (o, v) => o.AfterSuccess = v);
+        Check(PreserveDatesBox, o => o.PreserveDates, (o, v) => o.PreserveDates = v);
+        Check(VerifyBox, o => o.Verify, (o, v) => o.Verify = v);
+
+        JobsBox.ValueChanged += OnJobsChanged;
+        _uiFromOptions.Add(UpdateJobsBox);
+        Text(ExtensionsBox, o => o.Extensions, (o, v) => o.Extensions = v);
+        Text(ExcludeBox, o => o.Exclude, (o, v) => o.Exclude = v);
+        Text(ExtraArgsBox, o => o.ExtraArguments, (o, v) => o.ExtraArguments = v);
+        Check(DeinterlaceBox, o => o.Deinterlace, (o, v) => o.Deinterlace = v);
+        Check(ToneMapBox, o => o.ToneMapHdr, (o, v) => o.ToneMapHdr = v);
+        Check(FallbackBox, o => o.FallbackToSoftware, (o, v) => o.FallbackToSoftware = v);
+        Check(LowPriorityBox, o => o.LowPriority, (o, v) => o.LowPriority = v);
+        Check(SubfoldersBox, o => o.IncludeSubfolders, (o, v) => o.IncludeSubfolders = v);
+    }
+
     private void LoadOptionsToUi()
     {
         var was = _loading;
@@ -117,9 +183,9 @@ public partial class MainWindow
 
     private void UpdateOptionStates()
     {
-        LanguagesBox.IsEnabled = _options.AudioTracks == AudioTrackMode.Selected;
+        LanguagesBox.IsEnabled = _options.AudioTracks == AudioTrackMode.Languages;
 
-        var toFolder = _options.OutputLocation == OutputLocation.OtherFolder;
+        var toFolder = _options.OutputLocation == OutputLocation.SeparateFolder;
         OutputFolderBox.IsEnabled = toFolder;
         KeepStructureBox.IsEnabled = toFolder;
 
@@ -165,7 +231,7 @@ public partial class MainWindow
         var version = ++_hwVersion;
         // No GPU test is needed here, but the queue still re-resolves so it drops any previously
         // chosen hardware.
-        if (_options.HwAccel == HwAccel.Cpu || _options.VideoCodec == VideoCodec.Copy)
+        if (_options.HwAccel == HwAccel.None || _options.VideoCodec == VideoCodec.Copy)
         {
             // Keine Hardware beteiligt (CPU gewählt oder Copy): nur die
             // Warteschlange neu ausrichten.
@@ -182,7 +248,7 @@ public partial class MainWindow
         // stale result must not overwrite the status or the plan.
         if (version != _hwVersion) return;
 
-        HardwareStatus.Text = _queue.ResolvedHardware == HwAccel.Cpu
+        HardwareStatus.Text = _queue.ResolvedHardware == HwAccel.None
             ? $"⚠ No working GPU encoder for {Planner.DisplayName(_options.VideoCodec)} — the CPU is used."
             : $"✓ Using {FFmpeg.HwName(_queue.ResolvedHardware)}";
         _planDirty = true;
@@ -448,7 +514,7 @@ public partial class MainWindow
             // await. Clearing the queue then would drop running jobs.
             if (replace && !_queue.IsRunning)
             {
-                _queue.Clear(forgetFinished: false);
+                _queue.Clear(onlyFinished: false);
                 _sources = paths;
                 SummaryBanner.IsVisible = false;
             }

@@ -48,7 +48,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Sentinel values of -1 so the first comparison never matches a real codec and hardware pair.
     /// </summary>
-    private (VideoCodec codec, HwAccel hw) _resolvedFor = ((VideoCodec)(-1), (HwAccel)(-1));
+    private (VideoCodec Codec, HwAccel Hw) _resolvedFor = ((VideoCodec)(-1), (HwAccel)(-1));
 
     public string[]? StartupPaths { get; set; }
 
@@ -94,7 +94,7 @@ public partial class MainWindow : Window
         RecentButton.Click += (_, _) => ShowRecent(RecentButton, _settings.RecentFolders, f =>
         {
             SourcePath.Text = f;
-            _ = ScanAsync([f], addToHistory: true);
+            _ = ScanAsync([f], replace: true);
         });
         ScanButton.Click += async (_, _) => await ScanFromTextAsync();
         SourcePath.KeyDown += async (_, e) =>

@@ -29,8 +29,8 @@ public partial class MainWindow : Window
         List<ConvertJob> jobs = _rows.Select(r => r.Job).ToList();
         if (jobs.Count == 0) return "Drop a folder with videos, choose a format and press Start.";
 
-        int toConvert = jobs.Count(j => j.Status == JobStatus.NeedsTranscode);
-        int toRemux = jobs.Count(j => j.Status == JobStatus.NeedsRemux);
+        int toConvert = jobs.Count(j => j.Status is JobStatus.Ready or JobStatus.Queued && j.Plan?.Action == PlanAction.Convert);
+        int toRemux = jobs.Count(j => j.Status is JobStatus.Ready or JobStatus.Queued && j.Plan?.Action == PlanAction.Remux);
         int skipped = jobs.Count(j => j.Status == JobStatus.Skipped);
         int failed = jobs.Count(j => j.Status == JobStatus.Failed);
         // Excluded jobs that have already finished are not counted as "not selected".
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
 
         // The power countdown runs only after a run that ended without Stop and while the window
         // is not being force-closed.
-        if (!stopped && !_forceClose && _settings.WhenDone != WhenDone.DoNothing)
+        if (!stopped && !_forceClose && _settings.WhenDone != WhenDone.Nothing)
             await PowerCountdownAsync(_settings.WhenDone);
     }
 
@@ -223,7 +223,7 @@ public partial class MainWindow : Window
     /// <summary>The “how did it go” banner.</summary>
     private void ShowSummary(bool stopped)
     {
-        List<ConvertJob> jobs = _rows.Select(r => r.Job)!.Where(j => j.HasStarted).ToList();
+        List<ConvertJob> jobs = _rows.Select(r => r.Job)!.Where(j => j.Started != null).ToList();
         if (jobs.Count == 0) return;
 
         List<ConvertJob> done = jobs.Where(j => j.Status == JobStatus.Done).ToList();
@@ -241,8 +241,8 @@ public partial class MainWindow : Window
 
         // from is the earliest start. to is the latest finish, or now when nothing has finished
         // yet, for example when Stop came during the first file.
-        DateTime from = jobs.Where(j => j.StartedAt > DateTime.MinValue).Min(j => j.StartedAt);
-        DateTime to = jobs.Where(j => j.FinishedAt > DateTime.MinValue).Select(j => j.FinishedAt).DefaultIfEmpty(DateTime.Now).Max();
+        DateTime from = jobs.Min(j => j.Started!.Value);
+        DateTime to = jobs.Where(j => j.Finished != null).Select(j => j.Finished!.Value).DefaultIfEmpty(DateTime.Now).Max();
         sb.Append($". Time: {Format.Eta(to - from)}.");
 
         SummaryText.Text = sb.ToString();
@@ -394,10 +394,10 @@ public partial class MainWindow : Window
             // row.
             bool statusOk = filter switch
             {
-                1 => r.Job!.IsRunnable || status is JobStatus.NeedsTranscode or JobStatus.NeedsRemux or JobStatus.OutputExists,
+                1 => r.Job!.IsRunnable || status is JobStatus.Ready or JobStatus.Queued && r.Job.Plan?.Action is PlanAction.Convert or PlanAction.Remux,
                 2 => status is JobStatus.Running or JobStatus.Paused,
                 3 => status == JobStatus.Done,
-                4 => status is JobStatus.Failed or JobStatus.Canceled,
+                4 => status is JobStatus.Failed or JobStatus.Cancelled,
                 5 => status == JobStatus.Skipped,
                 6 => r.Job!.Excluded,
                 _ => true,
@@ -465,14 +465,14 @@ public partial class MainWindow : Window
         {
             ResolutionBox.IsEnabled = HardwareBox.IsEnabled =
                 SpeedBox.IsEnabled = QualityBox.IsEnabled = _options.VideoCodec != VideoCodec.Copy;
-            LanguagesBox.IsEnabled = _options.AudioTracks == AudioTrackMode.ChooseLanguages;
+            LanguagesBox.IsEnabled = _options.AudioTracks == AudioTrackMode.Languages;
             BitrateBox.IsEnabled = !(_options.AudioCodec is AudioCodec.Copy or AudioCodec.Flac);
             OutputFolderBox.IsEnabled = KeepStructureBox.IsEnabled = _options.OutputLocation == OutputLocation.SeparateFolder;
             // SkipCompatibleBox applies only when output goes next to the original.
             SkipCompatibleBox.IsEnabled = _options.OutputLocation == OutputLocation.NextToOriginal;
         }
 
-        RetryButton.IsEnabled = _rows.Any(r => r.Status is JobStatus.Failed or JobStatus.Canceled);
+        RetryButton.IsEnabled = _rows.Any(r => r.Status is JobStatus.Failed or JobStatus.Cancelled);
         ClearButton.IsEnabled = _rows.Any(r => r.Job?.IsFinished == true);
         ExportButton.IsEnabled = _rows.Count > 0;
     }

@@ -1,0 +1,168 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+
+namespace FolderConvert.Views;
+
+public partial class MainWindow
+{
+    // The controls that BuildWindowContent registers by name.
+    private Border DropZone = null!;
+    private TextBox SourcePath = null!;
+    private Button RecentButton = null!;
+    private Button BrowseButton = null!;
+    private Button AddFilesButton = null!;
+    private CheckBox SubfoldersBox = null!;
+    private Button ScanButton = null!;
+    private Border FFmpegBanner = null!;
+    private SelectableTextBlock FFmpegHelpText = null!;
+    private Button DownloadFFmpegButton = null!;
+    private Button LocateFFmpegButton = null!;
+    private ProgressBar OverallProgress = null!;
+    private TextBlock StatusText = null!;
+    private TextBlock FFmpegText = null!;
+    private Button LogButton = null!;
+    private ComboBox PresetBox = null!;
+    private TextBlock PresetDescription = null!;
+    private Border ValidationBanner = null!;
+    private TextBlock ValidationText = null!;
+    private ComboBox ContainerBox = null!;
+    private ComboBox VideoBox = null!;
+    private ComboBox AudioBox = null!;
+    private ComboBox QualityBox = null!;
+    private ComboBox SpeedBox = null!;
+    private ComboBox ResolutionBox = null!;
+    private ComboBox HardwareBox = null!;
+    private TextBlock HardwareStatus = null!;
+    private CheckBox SmartCopyBox = null!;
+    private CheckBox SkipCompatibleBox = null!;
+    private ComboBox AudioTracksBox = null!;
+    private TextBox LanguagesBox = null!;
+    private ComboBox ChannelsBox = null!;
+    private ComboBox BitrateBox = null!;
+    private ComboBox SubtitlesBox = null!;
+    private CheckBox AddStereoBox = null!;
+    private RadioButton NextToOriginalRadio = null!;
+    private RadioButton SeparateFolderRadio = null!;
+    private TextBox OutputFolderBox = null!;
+    private Button OutputRecentButton = null!;
+    private Button OutputBrowseButton = null!;
+    private CheckBox KeepStructureBox = null!;
+    private TextBox SuffixBox = null!;
+    private ComboBox ExistingBox = null!;
+    private ComboBox OriginalBox = null!;
+    private CheckBox PreserveDatesBox = null!;
+    private CheckBox VerifyBox = null!;
+    private NumericUpDown JobsBox = null!;
+    private TextBox ExtensionsBox = null!;
+    private TextBox ExcludeBox = null!;
+    private TextBox ExtraArgsBox = null!;
+    private CheckBox DeinterlaceBox = null!;
+    private CheckBox ToneMapBox = null!;
+    private CheckBox FallbackBox = null!;
+    private CheckBox LowPriorityBox = null!;
+    private TextBox FFmpegPathBox = null!;
+    private Button FFmpegBrowseButton = null!;
+    private Button FFmpegDetectButton = null!;
+    private Button StartButton = null!;
+    private Button PauseButton = null!;
+    private Button StopButton = null!;
+    private ToggleButton WatchToggle = null!;
+    private ComboBox WhenDoneBox = null!;
+    private Border SummaryBanner = null!;
+    private TextBlock SummaryText = null!;
+    private ComboBox FilterBox = null!;
+    private TextBox SearchBox = null!;
+    private Button SelectAllButton = null!;
+    private Button SelectNoneButton = null!;
+    private Button RetryButton = null!;
+    private Button RemoveButton = null!;
+    private Button ClearButton = null!;
+    private Button ExportButton = null!;
+    private DataGrid QueueGrid = null!;
+    private StackPanel EmptyHint = null!;
+
+    /// <summary>
+    /// Builds the window (BuildWindowContent) and gives each control it registers by name the
+    /// member of that name.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        // The cell builders take no services, so none are handed on.
+        BuildWindowContent(null!, this);
+        var names = NameScope.GetNameScope(this)!;
+        DropZone = (Border)names.Find("DropZone")!;
+        SourcePath = (TextBox)names.Find("SourcePath")!;
+        RecentButton = (Button)names.Find("RecentButton")!;
+        BrowseButton = (Button)names.Find("BrowseButton")!;
+        AddFilesButton = (Button)names.Find("AddFilesButton")!;
+        SubfoldersBox = (CheckBox)names.Find("SubfoldersBox")!;
+        ScanButton = (Button)names.Find("ScanButton")!;
+        FFmpegBanner = (Border)names.Find("FFmpegBanner")!;
+        FFmpegHelpText = (SelectableTextBlock)names.Find("FFmpegHelpText")!;
+        DownloadFFmpegButton = (Button)names.Find("DownloadFFmpegButton")!;
+        LocateFFmpegButton = (Button)names.Find("LocateFFmpegButton")!;
+        OverallProgress = (ProgressBar)names.Find("OverallProgress")!;
+        StatusText = (TextBlock)names.Find("StatusText")!;
+        FFmpegText = (TextBlock)names.Find("FFmpegText")!;
+        LogButton = (Button)names.Find("LogButton")!;
+        PresetBox = (ComboBox)names.Find("PresetBox")!;
+        PresetDescription = (TextBlock)names.Find("PresetDescription")!;
+        ValidationBanner = (Border)names.Find("ValidationBanner")!;
+        ValidationText = (TextBlock)names.Find("ValidationText")!;
+        ContainerBox = (ComboBox)names.Find("ContainerBox")!;
+        VideoBox = (ComboBox)names.Find("VideoBox")!;
+        AudioBox = (ComboBox)names.Find("AudioBox")!;
+        QualityBox = (ComboBox)names.Find("QualityBox")!;
+        SpeedBox = (ComboBox)names.Find("SpeedBox")!;
+        ResolutionBox = (ComboBox)names.Find("ResolutionBox")!;
+        HardwareBox = (ComboBox)names.Find("HardwareBox")!;
+        HardwareStatus = (TextBlock)names.Find("HardwareStatus")!;
+        SmartCopyBox = (CheckBox)names.Find("SmartCopyBox")!;
+        SkipCompatibleBox = (CheckBox)names.Find("SkipCompatibleBox")!;
+        AudioTracksBox = (ComboBox)names.Find("AudioTracksBox")!;
+        LanguagesBox = (TextBox)names.Find("LanguagesBox")!;
+        ChannelsBox = (ComboBox)names.Find("ChannelsBox")!;
+        BitrateBox = (ComboBox)names.Find("BitrateBox")!;
+        SubtitlesBox = (ComboBox)names.Find("SubtitlesBox")!;
+        AddStereoBox = (CheckBox)names.Find("AddStereoBox")!;
+        NextToOriginalRadio = (RadioButton)names.Find("NextToOriginalRadio")!;
+        SeparateFolderRadio = (RadioButton)names.Find("SeparateFolderRadio")!;
+        OutputFolderBox = (TextBox)names.Find("OutputFolderBox")!;
+        OutputRecentButton = (Button)names.Find("OutputRecentButton")!;
+        OutputBrowseButton = (Button)names.Find("OutputBrowseButton")!;
+        KeepStructureBox = (CheckBox)names.Find("KeepStructureBox")!;
+        SuffixBox = (TextBox)names.Find("SuffixBox")!;
+        ExistingBox = (ComboBox)names.Find("ExistingBox")!;
+        OriginalBox = (ComboBox)names.Find("OriginalBox")!;
+        PreserveDatesBox = (CheckBox)names.Find("PreserveDatesBox")!;
+        VerifyBox = (CheckBox)names.Find("VerifyBox")!;
+        JobsBox = (NumericUpDown)names.Find("JobsBox")!;
+        ExtensionsBox = (TextBox)names.Find("ExtensionsBox")!;
+        ExcludeBox = (TextBox)names.Find("ExcludeBox")!;
+        ExtraArgsBox = (TextBox)names.Find("ExtraArgsBox")!;
+        DeinterlaceBox = (CheckBox)names.Find("DeinterlaceBox")!;
+        ToneMapBox = (CheckBox)names.Find("ToneMapBox")!;
+        FallbackBox = (CheckBox)names.Find("FallbackBox")!;
+        LowPriorityBox = (CheckBox)names.Find("LowPriorityBox")!;
+        FFmpegPathBox = (TextBox)names.Find("FFmpegPathBox")!;
+        FFmpegBrowseButton = (Button)names.Find("FFmpegBrowseButton")!;
+        FFmpegDetectButton = (Button)names.Find("FFmpegDetectButton")!;
+        StartButton = (Button)names.Find("StartButton")!;
+        PauseButton = (Button)names.Find("PauseButton")!;
+        StopButton = (Button)names.Find("StopButton")!;
+        WatchToggle = (ToggleButton)names.Find("WatchToggle")!;
+        WhenDoneBox = (ComboBox)names.Find("WhenDoneBox")!;
+        SummaryBanner = (Border)names.Find("SummaryBanner")!;
+        SummaryText = (TextBlock)names.Find("SummaryText")!;
+        FilterBox = (ComboBox)names.Find("FilterBox")!;
+        SearchBox = (TextBox)names.Find("SearchBox")!;
+        SelectAllButton = (Button)names.Find("SelectAllButton")!;
+        SelectNoneButton = (Button)names.Find("SelectNoneButton")!;
+        RetryButton = (Button)names.Find("RetryButton")!;
+        RemoveButton = (Button)names.Find("RemoveButton")!;
+        ClearButton = (Button)names.Find("ClearButton")!;
+        ExportButton = (Button)names.Find("ExportButton")!;
+        QueueGrid = (DataGrid)names.Find("QueueGrid")!;
+        EmptyHint = (StackPanel)names.Find("EmptyHint")!;
+    }
+}
