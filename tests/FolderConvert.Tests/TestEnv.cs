@@ -39,7 +39,7 @@ internal static class TestEnv
             if (_ff is null)
             {
                 var ff = FFmpeg.Locate("/usr/bin") ?? throw new InvalidOperationException("ffmpeg is not installed");
-                ff.InitAsync().GetAwaiter().GetResult();
+                Task.Run(() => ff.InitAsync()).GetAwaiter().GetResult();
                 _ff = ff;
             }
             return _ff;
@@ -50,10 +50,13 @@ internal static class TestEnv
     public static string Video(string path, string inputs, string output)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var r = FFmpeg.RunAsync("ffmpeg", ["-v", "error", "-y", .. Split(inputs), .. Split(output), path], default).GetAwaiter().GetResult();
+        var r = Sync(() => FFmpeg.RunAsync("ffmpeg", ["-v", "error", "-y", .. Split(inputs), .. Split(output), path], default));
         if (r.ExitCode != 0) throw new InvalidOperationException(r.Error);
         return path;
     }
+
+    /// <summary>Runs and waits off the calling thread, so the UI thread of the window tests is not blocked by its own continuations.</summary>
+    public static T Sync<T>(Func<Task<T>> start) => Task.Run(start).GetAwaiter().GetResult();
 
     private static string[] Split(string s) => s.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
@@ -80,8 +83,8 @@ internal static class TestEnv
 
     /// <summary>"codec,type,width or channels" for each stream of a file.</summary>
     public static string Streams(string path) =>
-        FFmpeg.RunAsync("ffprobe", ["-v", "error", "-show_entries", "stream=codec_type,codec_name,channels,width", "-of", "csv=p=0", path], default)
-              .GetAwaiter().GetResult().Output.Trim().Replace("\r", "");
+        Sync(() => FFmpeg.RunAsync("ffprobe", ["-v", "error", "-show_entries", "stream=codec_type,codec_name,channels,width", "-of", "csv=p=0", path], default))
+              .Output.Trim().Replace("\r", "");
 
     public static readonly string Fconvert = Path.Join(AppContext.BaseDirectory, "fconvert.dll");
 
