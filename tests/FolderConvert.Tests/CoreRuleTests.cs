@@ -94,6 +94,7 @@ public class CliArgsTests
     [Fact]
     public void AppSettingsWithoutAFileIsAnError()
     {
+        if (File.Exists(AppPaths.SettingsFile)) File.Delete(AppPaths.SettingsFile);
         var e = Assert.Throws<ArgumentException>(() => CliArgs.Parse(["--app-settings"]).BuildOptions());
         Assert.StartsWith($"Cannot read the app settings ({AppPaths.SettingsFile})", e.Message);
     }

@@ -15,7 +15,7 @@ public class InstallerTests
         File.Copy("/usr/bin/ffmpeg", Path.Join(bin, "ffmpeg"));
         if (withProbe) File.Copy("/usr/bin/ffprobe", Path.Join(bin, "ffprobe"));
         var archive = Path.Join(dir, "ffmpeg-build.tar.xz");
-        var tar = FFmpeg.RunAsync("tar", ["-cJf", archive, "-C", dir, "ffmpeg-build"], default).GetAwaiter().GetResult();
+        var tar = Sync(() => FFmpeg.RunAsync("tar", ["-cJf", archive, "-C", dir, "ffmpeg-build"], default));
         Assert.Equal(0, tar.ExitCode);
         return archive;
     }

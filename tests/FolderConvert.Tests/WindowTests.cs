@@ -204,6 +204,38 @@ public class WindowTests
     });
 
     [Fact]
+    public Task WithoutFFmpegTheBannerOffersTheDownload() => HeadlessApp.Ui(async () =>
+    {
+        var bin = NewDir("ui-path");
+        foreach (var tool in new[] { "tar", "xz" }) File.CreateSymbolicLink(Path.Join(bin, tool), "/usr/bin/" + tool);
+        var (path, data) = (Environment.GetEnvironmentVariable("PATH"), Environment.GetEnvironmentVariable("XDG_DATA_HOME"));
+        using var server = new ArchiveServer(InstallerTests.PackArchive(NewDir("ui-pack"), withProbe: true));
+        Environment.SetEnvironmentVariable("PATH", bin);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewDir("ui-data"));
+        Environment.SetEnvironmentVariable(FFmpegInstaller.UrlVariable, server.Url);
+        try
+        {
+            var w = Open(NewDir("ui-noffmpeg"));
+            await Until(() => C<Border>(w, "FFmpegBanner").IsVisible);
+            Assert.Equal(FFmpegInstaller.ManualInstructions, C<SelectableTextBlock>(w, "FFmpegHelpText").Text);
+            Assert.Equal("ffmpeg not found", C<TextBlock>(w, "FFmpegText").Text);
+            Assert.False(C<Button>(w, "StartButton").IsEnabled);
+
+            Click(C<Button>(w, "DownloadFFmpegButton"));
+            await Until(() => Status(w) == "ffmpeg is installed. Drop a folder with videos to start.");
+            Assert.False(C<Border>(w, "FFmpegBanner").IsVisible);
+            Assert.Equal("ffmpeg " + FF.ShortVersion, C<TextBlock>(w, "FFmpegText").Text);
+            w.Close();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            Environment.SetEnvironmentVariable(FFmpegInstaller.UrlVariable, null);
+        }
+    });
+
+    [Fact]
     public Task WatchFolderConvertsFilesThatAppearLater() => HeadlessApp.Ui(async () =>
     {
         var dir = NewDir("ui-watch");
