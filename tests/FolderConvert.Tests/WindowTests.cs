@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using FolderConvert.Cli;
 using FolderConvert.Core;
 using FolderConvert.Views;
@@ -37,6 +38,14 @@ public class WindowTests
             Assert.True(DateTime.Now < deadline, "timed out");
             await Task.Delay(100);
         }
+    }
+
+    /// <summary>The modal dialog the window shows, with its text and its buttons.</summary>
+    private static async Task<(string Text, List<Button> Buttons)> DialogAsync(MainWindow w)
+    {
+        await Until(() => w.OwnedWindows.Count > 0);
+        var dialog = w.OwnedWindows[^1];
+        return (dialog.GetLogicalDescendants().OfType<TextBlock>().First().Text ?? "", dialog.GetLogicalDescendants().OfType<Button>().ToList());
     }
 
     /// <summary>A window on the folder, with default settings: each window saves its own when it closes.</summary>
@@ -149,6 +158,30 @@ public class WindowTests
     });
 
     [Fact]
+    public Task ClosingWhileConvertingAsksFirst() => HeadlessApp.Ui(async () =>
+    {
+        var dir = NewDir("ui-close");
+        Video(Path.Join(dir, "long.avi"), "-f lavfi -i testsrc=s=1280x720:d=60", "-c:v mpeg4 -q:v 20");
+        var w = Open(dir);
+        await Until(() => Rows(w).Count == 1 && Rows(w)[0].Status == JobStatus.Ready);
+        C<ComboBox>(w, "SpeedBox").SelectedIndex = 4;
+        Click(C<Button>(w, "StartButton"));
+        await Until(() => Rows(w)[0].Status == JobStatus.Running);
+        w.Close();
+        var (text, buttons) = await DialogAsync(w);
+        Assert.StartsWith("Videos are still being converted. Stop and quit?", text);
+        Click(buttons.Single(b => (string?)b.Content == "Continue converting"));
+        await Until(() => w.OwnedWindows.Count == 0);
+        Assert.Equal(JobStatus.Running, Rows(w)[0].Status);
+
+        w.Close();
+        Click((await DialogAsync(w)).Buttons.Single(b => (string?)b.Content == "Stop and quit"));
+        await Until(() => !w.IsVisible);
+        Assert.Equal(JobStatus.Cancelled, Rows(w)[0].Status);
+        Assert.Equal(EncoderSpeed.Slowest, AppSettings.Load().Options.Speed);
+    });
+
+    [Fact]
     public Task FilterSearchSelectRemoveClearAndRetry() => HeadlessApp.Ui(async () =>
     {
         var (w, dir) = await OpenAsync("ui-rows");
@@ -225,6 +258,19 @@ public class WindowTests
             await Until(() => Status(w) == "ffmpeg is installed. Drop a folder with videos to start.");
             Assert.False(C<Border>(w, "FFmpegBanner").IsVisible);
             Assert.Equal("ffmpeg " + FF.ShortVersion, C<TextBlock>(w, "FFmpegText").Text);
+
+            Click(C<Button>(w, "FFmpegDetectButton"));
+            var (text, buttons) = await DialogAsync(w);
+            Assert.StartsWith("No working hardware (GPU) encoder was found.", text);
+            Click(buttons[0]);
+            await Until(() => w.OwnedWindows.Count == 0);
+
+            C<TextBox>(w, "FFmpegPathBox").FindLogicalAncestorOfType<Expander>()!.IsExpanded = true;
+            await Task.Delay(200);
+            Assert.True(C<TextBox>(w, "FFmpegPathBox").Focus());
+            C<TextBox>(w, "FFmpegPathBox").Text = "/nowhere";
+            C<TextBox>(w, "SearchBox").Focus();
+            await Until(() => C<Border>(w, "FFmpegBanner").IsVisible);
             w.Close();
         }
         finally
