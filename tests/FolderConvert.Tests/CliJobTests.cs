@@ -201,7 +201,7 @@ public class CliJobTests
     }
 
     [Fact]
-    public void WatchConvertsFilesThatArriveUntilCtrlC()
+    public async Task WatchConvertsFilesThatArriveUntilCtrlC()
     {
         var dir = NewDir("watch");
         var source = Avi(Path.Join(NewDir("watch-src"), "new.avi"));
@@ -215,8 +215,9 @@ public class CliJobTests
         Process.Start("kill", ["-INT", p.Id.ToString()])!.WaitForExit();
         Assert.True(p.WaitForExit(30_000));
         Assert.Equal(130, p.ExitCode);
-        Assert.Contains("[watch] new file: " + Path.Join(dir, "new.avi"), output.Result);
-        Assert.Contains("Done: 1 converted", output.Result);
+        var text = await output;
+        Assert.Contains("[watch] new file: " + Path.Join(dir, "new.avi"), text);
+        Assert.Contains("Done: 1 converted", text);
     }
 
     [Fact]

@@ -155,13 +155,13 @@ public class FFmpegTests
     }
 
     [Fact]
-    public void HardwareNamesAndResolution()
+    public async Task HardwareNamesAndResolution()
     {
         Assert.Equal("hevc_qsv", FFmpeg.HwEncoderName(HwAccel.Qsv, VideoCodec.Hevc));
         Assert.Null(FFmpeg.HwEncoderName(HwAccel.Nvenc, VideoCodec.Vp9));
         Assert.Null(FFmpeg.HwEncoderName(HwAccel.VideoToolbox, VideoCodec.Av1));
-        Assert.Equal(HwAccel.None, FF.ResolveHardwareAsync(HwAccel.Auto, VideoCodec.H264, default).Result);
-        Assert.Equal(HwAccel.None, FF.ResolveHardwareAsync(HwAccel.Vaapi, VideoCodec.Hevc, default).Result);
+        Assert.Equal(HwAccel.None, await FF.ResolveHardwareAsync(HwAccel.Auto, VideoCodec.H264, default));
+        Assert.Equal(HwAccel.None, await FF.ResolveHardwareAsync(HwAccel.Vaapi, VideoCodec.Hevc, default));
         Assert.True(FF.HasEncoder("libx264") && FF.HasFilter("zscale") && !FF.HasEncoder("V....D"));
     }
 }

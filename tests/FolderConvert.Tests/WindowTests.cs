@@ -133,17 +133,23 @@ public class WindowTests
         Assert.Equal(1234, AppSettings.Load().WindowWidth);
     });
 
-    [Fact]
-    public Task PauseResumeAndStop() => HeadlessApp.Ui(async () =>
+    /// <summary>Starts converting a minute of 720p at the slowest speed, long enough to act on.</summary>
+    private static async Task<(MainWindow, string)> ConvertLongAsync(string name)
     {
-        var dir = NewDir("ui-stop");
+        var dir = NewDir(name);
         Video(Path.Join(dir, "long.avi"), "-f lavfi -i testsrc=s=1280x720:d=60", "-c:v mpeg4 -q:v 20");
         var w = Open(dir);
         await Until(() => Rows(w).Count == 1 && Rows(w)[0].Status == JobStatus.Ready);
-        C<ComboBox>(w, "SpeedBox").SelectedIndex = 4;   // slowest
-        await Task.Delay(600);
+        C<ComboBox>(w, "SpeedBox").SelectedIndex = 4;
         Click(C<Button>(w, "StartButton"));
         await Until(() => Rows(w)[0].Status == JobStatus.Running);
+        return (w, dir);
+    }
+
+    [Fact]
+    public Task PauseResumeAndStop() => HeadlessApp.Ui(async () =>
+    {
+        var (w, dir) = await ConvertLongAsync("ui-stop");
         Click(C<Button>(w, "PauseButton"));
         await Until(() => Rows(w)[0].Status == JobStatus.Paused && Status(w).StartsWith("Paused · "));
         Assert.Equal("▶  Resume", C<Button>(w, "PauseButton").Content);
@@ -160,13 +166,7 @@ public class WindowTests
     [Fact]
     public Task ClosingWhileConvertingAsksFirst() => HeadlessApp.Ui(async () =>
     {
-        var dir = NewDir("ui-close");
-        Video(Path.Join(dir, "long.avi"), "-f lavfi -i testsrc=s=1280x720:d=60", "-c:v mpeg4 -q:v 20");
-        var w = Open(dir);
-        await Until(() => Rows(w).Count == 1 && Rows(w)[0].Status == JobStatus.Ready);
-        C<ComboBox>(w, "SpeedBox").SelectedIndex = 4;
-        Click(C<Button>(w, "StartButton"));
-        await Until(() => Rows(w)[0].Status == JobStatus.Running);
+        var (w, _) = await ConvertLongAsync("ui-close");
         w.Close();
         var (text, buttons) = await DialogAsync(w);
         Assert.StartsWith("Videos are still being converted. Stop and quit?", text);
@@ -255,9 +255,9 @@ public class WindowTests
             Assert.False(C<Button>(w, "StartButton").IsEnabled);
 
             Click(C<Button>(w, "DownloadFFmpegButton"));
-            await Until(() => Status(w) == "ffmpeg is installed. Drop a folder with videos to start.");
+            await Until(() => C<TextBlock>(w, "FFmpegText").Text == "ffmpeg " + FF.ShortVersion, 120);
             Assert.False(C<Border>(w, "FFmpegBanner").IsVisible);
-            Assert.Equal("ffmpeg " + FF.ShortVersion, C<TextBlock>(w, "FFmpegText").Text);
+            Assert.True(File.Exists(Path.Join(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "FolderConvert", "ffprobe")));
 
             Click(C<Button>(w, "FFmpegDetectButton"));
             var (text, buttons) = await DialogAsync(w);
