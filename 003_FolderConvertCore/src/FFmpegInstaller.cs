@@ -40,9 +40,9 @@ public static class FFmpegInstaller
     /// </summary>
     public static async Task<FFmpeg> InstallAsync(IProgress<(double, string)> progress, CancellationToken ct)
     {
-        var url = Url;
         if (!IsSupported && Environment.GetEnvironmentVariable(UrlVariable) is not { Length: > 0 })
             throw new PlatformNotSupportedException("No ffmpeg build is published for this system. " + ManualInstructions);
+        var url = Url;
 
         var work = Path.Join(Path.GetTempPath(), "fconvert-ffmpeg-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(work);
