@@ -313,6 +313,7 @@ public partial class MainWindow : Window
             _queue.PlanAll();
             foreach (JobRow row in _rows) row.Refresh();
             _viewDirty = true;
+            UpdateEnabledStates();   // Retry failed and Clear finished follow the new plans
             // The status line is left alone while probing, since probing owns it.
             if (_probeTotal == 0) StatusText.Text = PlanSummary();
         }

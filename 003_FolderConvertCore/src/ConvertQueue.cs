@@ -125,10 +125,12 @@ public sealed class ConvertQueue
             foreach (var p in _reservedOutputs.Where(kv => kv.Value.Status is JobStatus.Ready or JobStatus.Queued or JobStatus.Skipped).Select(kv => kv.Key).ToList())
                 _reservedOutputs.Remove(p);
             // Jobs are planned in list order, so an earlier job gets first claim on a contested
-            // name. A Skipped job is replanned only when the skip came from its own plan.
+            // name. A Skipped or Failed job is replanned only when the skip or failure came from
+            // its own plan; a failed conversion stays Failed until it is retried.
             foreach (var job in _jobs)
-                if (job.Info != null && job.Status is (JobStatus.Ready or JobStatus.Queued or JobStatus.Skipped)
-                    && !(job.Status == JobStatus.Skipped && job.Plan?.Action != PlanAction.Skip))
+                if (job.Info != null && job.Status is (JobStatus.Ready or JobStatus.Queued or JobStatus.Skipped or JobStatus.Failed)
+                    && !(job.Status == JobStatus.Skipped && job.Plan?.Action != PlanAction.Skip)
+                    && !(job.Status == JobStatus.Failed && job.Plan?.Action != PlanAction.Error))
                     PlanLocked(job);
         }
     }
@@ -142,6 +144,7 @@ public sealed class ConvertQueue
         job.Plan = plan;
         job.Warnings.Clear();
         job.Warnings.AddRange(plan.Warnings);
+        job.Error = null;   // a reason from an earlier plan no longer holds
 
         if (plan.Action is PlanAction.Convert or PlanAction.Remux)
         {

@@ -49,4 +49,23 @@ public class ConvertQueueTests
         Assert.Equal(Path.Join(dir, "late.mp4"), job.FinalOutputPath);
         Assert.Equal(1, q.Overall().Done);
     }
+
+    [Fact]
+    public async Task AFailedPlanIsPlannedAgainWhenTheOptionsAreRight()
+    {
+        var dir = NewDir("replan");
+        Avi(Path.Join(dir, "a.avi"));
+        var q = new ConvertQueue(FF) { Options = new ConvertOptions { HwAccel = HwAccel.None, OutputLocation = OutputLocation.SeparateFolder } };
+        q.Add(Scanner.Find([dir], q.Options));
+        await q.ProbeAsync();
+        var job = q.Snapshot().Single();
+        Assert.Equal(JobStatus.Failed, job.Status);
+
+        q.Options.OutputFolder = Path.Join(dir, "out");
+        q.PlanAll();
+        Assert.Equal(JobStatus.Ready, job.Status);
+        Assert.Null(job.Error);
+        await q.RunAsync(default);
+        Assert.Equal(Path.Join(dir, "out", "a.mp4"), job.FinalOutputPath);
+    }
 }
