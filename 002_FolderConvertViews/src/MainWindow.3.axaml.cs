@@ -101,7 +101,8 @@ public partial class MainWindow : Window
                 new Setter(Layoutable.MarginProperty, new Thickness(0, 0, 8, 0)),
             },
         });
-        window.Styles.Add(new Style(x => x.OfType<TextBlock>().Class("hint"))
+        // Is<> rather than OfType<>, so the banner's SelectableTextBlock gets the hint style too.
+        window.Styles.Add(new Style(x => x.Is<TextBlock>().Class("hint"))
         {
             Setters =
             {

@@ -85,6 +85,9 @@ public sealed class ConvertQueue
         {
             if (onlyFinished) _jobs.RemoveAll(j => j.IsFinished);
             else _jobs.RemoveAll(j => j.Status is not (JobStatus.Running or JobStatus.Paused));
+            // As in Remove: the cleared jobs' output names are free again, except those a job wrote.
+            foreach (var p in _reservedOutputs.Where(kv => !_jobs.Contains(kv.Value) && kv.Value.Status != JobStatus.Done).Select(kv => kv.Key).ToList())
+                _reservedOutputs.Remove(p);
         }
     }
 
@@ -102,16 +105,25 @@ public sealed class ConvertQueue
         foreach (var j in pending) j.Status = JobStatus.Probing;
 
         // Workers are clamped to 2..8, e.g. 16 cores give 8 and 1 core gives 2.
-        await Parallel.ForEachAsync(pending, new ParallelOptions { MaxDegreeOfParallelism = Math.Clamp(Environment.ProcessorCount, 2, 8), CancellationToken = ct },
-            async (job, token) =>
-            {
-                try { job.Info = await MediaInfo.ProbeAsync(FFmpeg, job.SourcePath, token); job.Status = JobStatus.Ready; }
-                catch (OperationCanceledException) { job.Status = JobStatus.Pending; throw; }
-                catch (Exception ex) { job.Status = JobStatus.Failed; job.Error = job.Message = "Cannot read: " + ex.Message; }
-                // May be called from several workers at once. It is not called for a cancelled
-                // probe, which rethrows.
-                onProgress?.Invoke();
-            });
+        try
+        {
+            await Parallel.ForEachAsync(pending, new ParallelOptions { MaxDegreeOfParallelism = Math.Clamp(Environment.ProcessorCount, 2, 8), CancellationToken = ct },
+                async (job, token) =>
+                {
+                    try { job.Info = await MediaInfo.ProbeAsync(FFmpeg, job.SourcePath, token); job.Status = JobStatus.Ready; }
+                    catch (OperationCanceledException) { job.Status = JobStatus.Pending; throw; }
+                    catch (Exception ex) { job.Status = JobStatus.Failed; job.Error = job.Message = "Cannot read: " + ex.Message; }
+                    // May be called from several workers at once. It is not called for a cancelled
+                    // probe, which rethrows.
+                    onProgress?.Invoke();
+                });
+        }
+        finally
+        {
+            // Jobs the loop never reached before a stop are still Probing: they go back to Pending,
+            // so the next probe reads them.
+            foreach (var j in pending.Where(j => j.Status == JobStatus.Probing)) j.Status = JobStatus.Pending;
+        }
 
         PlanAll();
     }
@@ -314,8 +326,9 @@ public sealed class ConvertQueue
         double totalW = all.Sum(weight), doneW = all.Sum(j => weight(j) * (j.IsFinished ? 1 : j.Progress));
         var progress = totalW > 0 ? doneW / totalW : 0;
         TimeSpan? eta = null;
-        // The earliest start among unfinished jobs. With none, the default value disables the ETA.
-        var start = all.Where(j => j.Started != null && !j.IsFinished).Select(j => j.Started!.Value).DefaultIfEmpty().Min();
+        // The earliest start among all started jobs, finished ones too, since progress counts their
+        // work. With none, the default value disables the ETA.
+        var start = all.Where(j => j.Started != null).Select(j => j.Started!.Value).DefaultIfEmpty().Min();
         // Linear extrapolation: 300 s elapsed at 0.25 progress gives 300/0.25*0.75 = 900 s left.
         // Below 1% the estimate is too noisy.
         if (start != default && progress > 0.01) eta = TimeSpan.FromSeconds((DateTime.Now - start).TotalSeconds / progress * (1 - progress));

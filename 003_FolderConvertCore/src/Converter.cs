@@ -284,13 +284,12 @@ public sealed class Converter
         if (!plan.ReplacesSource && File.Exists(plan.OutputPath))
             TrashOrDelete(plan.OutputPath, Path.GetDirectoryName(plan.OutputPath)!, useTrash: true);
 
-        // The output path is the source path here, so the original must go before the move, which
-        // does not overwrite. It goes to the Trash unless Delete was chosen.
+        // The output path is the source path here. With Delete, the move itself overwrites the
+        // original, so a failed move leaves it in place; otherwise it goes to the Trash first.
         if (plan.ReplacesSource)
         {
-            // Original goes away, then the temp file is moved to the output path.
-            TrashOrDelete(job.SourcePath, job.SourceRoot, useTrash: o.AfterSuccess != OriginalAction.Delete);
-            File.Move(plan.TempPath, plan.OutputPath);
+            if (o.AfterSuccess != OriginalAction.Delete) TrashOrDelete(job.SourcePath, job.SourceRoot, useTrash: true);
+            File.Move(plan.TempPath, plan.OutputPath, overwrite: o.AfterSuccess == OriginalAction.Delete);
         }
         else
         {

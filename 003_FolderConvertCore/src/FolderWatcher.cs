@@ -160,6 +160,8 @@ public sealed class FolderWatcher : IDisposable
                 }
                 catch (IOException) { }
                 catch (UnauthorizedAccessException) { _candidates.TryRemove(path, out _); }
+                // A failing FileReady handler must not end the loop, or no later file is reported.
+                catch (Exception ex) { Log.Warn("WATCH " + path + ": " + ex.Message); }
             }
         }
     }

@@ -253,8 +253,10 @@ public static class Planner
                 scale = targetSize.Item1 != video.Width || targetSize.Item2 != video.Height;
             }
             deinterlace = o.Deinterlace && video.IsInterlaced;
-            // H.264 and AMF output is always 8-bit, so HDR sources need tone mapping there.
-            var eightBitOutput = vCodec == VideoCodec.H264 || hw == HwAccel.Amf;
+            // H.264 and AMF output is always 8-bit, so HDR sources need tone mapping there. AMF
+            // counts only when ffmpeg has its encoder for this codec; else the CPU encodes below.
+            var eightBitOutput = vCodec == VideoCodec.H264
+                                 || (hw == HwAccel.Amf && FFmpeg.HwEncoderName(hw, vCodec) is { } amf && ff.HasEncoder(amf));
             toneMap = video.IsHdr && eightBitOutput && o.ToneMapHdr;
             if (video.IsHdr && eightBitOutput && !o.ToneMapHdr)
                 warnings.Add("HDR source to 8-bit output without tone mapping: colours will look washed out");

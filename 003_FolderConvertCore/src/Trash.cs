@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -555,7 +556,7 @@ public static class Trash
             // Each path segment is percent-encoded and the slashes kept, e.g. "My Clip.mkv"
             // becomes "My%20Clip.mkv".
             string encodedPath = string.Join('/', recordedPath.Split('/').Select(Uri.EscapeDataString));
-            string info = $"[Trash Info]\nPath={encodedPath}\nDeletionDate={DateTime.Now:yyyy-MM-ddTHH:mm:ss}\n";
+            string info = string.Create(CultureInfo.InvariantCulture, $"[Trash Info]\nPath={encodedPath}\nDeletionDate={DateTime.Now:yyyy-MM-ddTHH:mm:ss}\n");
 
             // Name clashes take a numbered suffix: a.mkv, then a.mkv.2, a.mkv.3, up to 9999. When
             // all are taken, the item goes to the backup folder.

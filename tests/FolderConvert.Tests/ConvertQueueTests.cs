@@ -51,6 +51,19 @@ public class ConvertQueueTests
     }
 
     [Fact]
+    public async Task AStoppedProbeLeavesTheFilesToProbeAgain()
+    {
+        var dir = NewDir("probe-stop");
+        Avi(Path.Join(dir, "a.avi"));
+        var q = new ConvertQueue(FF) { Options = new ConvertOptions { HwAccel = HwAccel.None } };
+        q.Add(Scanner.Find([dir], q.Options));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => q.ProbeAsync(ct: new CancellationToken(true)));
+        Assert.Equal(JobStatus.Pending, q.Snapshot().Single().Status);
+        await q.ProbeAsync();
+        Assert.Equal(JobStatus.Ready, q.Snapshot().Single().Status);
+    }
+
+    [Fact]
     public async Task AFailedPlanIsPlannedAgainWhenTheOptionsAreRight()
     {
         var dir = NewDir("replan");

@@ -29,6 +29,22 @@ public class ScannerTests
     }
 }
 
+public class WatcherTests
+{
+    [Fact]
+    public async Task AFailingHandlerDoesNotStopTheWatch()
+    {
+        var dir = NewDir("watch-throw");
+        foreach (var f in new[] { "a.avi", "b.avi" }) File.WriteAllText(Path.Join(dir, f), "video");
+        var seen = new List<string>();
+        using var watcher = new FolderWatcher([dir], () => new ConvertOptions()) { StableTime = TimeSpan.Zero };
+        watcher.FileReady += (path, _) => { lock (seen) seen.Add(path); if (seen.Count == 1) throw new InvalidOperationException("handler"); };
+        var deadline = DateTime.Now.AddSeconds(30);
+        while (seen.Count < 2 && DateTime.Now < deadline) await Task.Delay(200);
+        Assert.Equal(2, seen.Count);
+    }
+}
+
 public class MediaInfoTests
 {
     [Fact]

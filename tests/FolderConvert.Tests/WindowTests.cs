@@ -217,6 +217,11 @@ public class WindowTests
         await Until(() => C<Border>(w, "SummaryBanner").IsVisible);
         Assert.Equal([JobStatus.Done, JobStatus.Done], Rows(w).Select(r => r.Status));
         Assert.True(File.Exists(Path.Join(dir, "c (converted).mp4")));
+        grid.SelectedItems.Clear();
+        grid.SelectedItems.Add(Rows(w)[0]);
+        grid.ContextMenu!.Items.OfType<MenuItem>().Single(m => (string?)m.Header == "Remove from list").Command!.Execute(null);
+        await Until(() => Rows(w).Count == 1);
+        Assert.Equal("c.mp4", Rows(w)[0].FileName);
         Click(C<Button>(w, "ClearButton"));
         await Until(() => Rows(w).Count == 0);
         w.Close();
