@@ -17,23 +17,23 @@ namespace FolderConvert.Views;
 public partial class MainWindow
 {
     // ===================================================================
-    #region UI ↔ Optionen
+    #region UI ↔ options
 
-    // Hilfsfunktionen für die einfachen Bausteine (Auswahl / Haken / Text).
-    // Jede registriert ihre eigene Rückwärts-Verbindung (Optionen → UI).
+    // Helpers for the simple controls (choice / tick / text).
+    // Each registers its own way back (options → UI).
 
     private void Combo<T>(ComboBox box, (T Value, string Text)[] items,
-                          System.Func<ConvertOptions, T> get, System.Action<ConvertOptions, T> set)
+                          Func<ConvertOptions, T> get, Action<ConvertOptions, T> set)
     {
         box.ItemsSource = items.Select(i => i.Text).ToList();
         // Kept so that LoadOptionsToUi can refill every control from the options in one pass.
         _uiFromOptions.Add(() =>
         {
             var current = get(_options);
-            var i = System.Array.FindIndex(items, x => EqualityComparer<T>.Default.Equals(x.Value, current));
+            var i = Array.FindIndex(items, x => EqualityComparer<T>.Default.Equals(x.Value, current));
             // A value not among the items gives -1 from FindIndex, so the first entry is shown
             // instead of an empty selection.
-            box.SelectedIndex = System.Math.Max(0, i);
+            box.SelectedIndex = Math.Max(0, i);
         });
         box.SelectionChanged += (_, _) =>
         {
@@ -45,7 +45,7 @@ public partial class MainWindow
         };
     }
 
-    private void Check(CheckBox box, System.Func<ConvertOptions, bool> get, System.Action<ConvertOptions, bool> set)
+    private void Check(CheckBox box, Func<ConvertOptions, bool> get, Action<ConvertOptions, bool> set)
     {
         _uiFromOptions.Add(() => box.IsChecked = get(_options));
         box.IsCheckedChanged += (_, _) =>
@@ -56,7 +56,7 @@ public partial class MainWindow
         };
     }
 
-    private void Text(TextBox box, System.Func<ConvertOptions, string> get, System.Action<ConvertOptions, string> set)
+    private void Text(TextBox box, Func<ConvertOptions, string> get, Action<ConvertOptions, string> set)
     {
         _uiFromOptions.Add(() => box.Text = get(_options));
         box.TextChanged += (_, _) =>
@@ -75,9 +75,9 @@ public partial class MainWindow
 
         Combo(ContainerBox, [(Container.Mp4, "MP4"), (Container.Mkv, "MKV"), (Container.Mov, "MOV"), (Container.WebM, "WebM")],
               o => o.Container, (o, v) => o.Container = v);
-        Combo(VideoBox, System.Enum.GetValues<VideoCodec>().Select(c => (c, Planner.DisplayName(c))).ToArray(),
+        Combo(VideoBox, Enum.GetValues<VideoCodec>().Select(c => (c, Planner.DisplayName(c))).ToArray(),
               o => o.VideoCodec, (o, v) => o.VideoCodec = v);
-        Combo(AudioBox, System.Enum.GetValues<AudioCodec>().Select(c => (c, Planner.DisplayName(c))).ToArray(),
+        Combo(AudioBox, Enum.GetValues<AudioCodec>().Select(c => (c, Planner.DisplayName(c))).ToArray(),
               o => o.AudioCodec, (o, v) => o.AudioCodec = v);
         Combo(QualityBox, [(Quality.Best, "Best (large files)"), (Quality.High, "High (recommended)"), (Quality.Balanced, "Balanced"),
                            (Quality.Small, "Small"), (Quality.Smallest, "Smallest")],
@@ -88,7 +88,7 @@ public partial class MainWindow
         Combo(ResolutionBox, [(0, "Keep the original size"), (2160, "At most 2160p (4K)"), (1440, "At most 1440p"), (1080, "At most 1080p (Full HD)"),
                               (720, "At most 720p"), (576, "At most 576p"), (480, "At most 480p")],
               o => o.MaxResolution, (o, v) => o.MaxResolution = v);
-        Combo(HardwareBox, System.Enum.GetValues<HwAccel>().Select(h => (h, FFmpeg.HwName(h))).ToArray(),
+        Combo(HardwareBox, Enum.GetValues<HwAccel>().Select(h => (h, FFmpeg.HwName(h))).ToArray(),
               o => o.HwAccel, (o, v) => o.HwAccel = v);
 
         Combo(AudioTracksBox, [(AudioTrackMode.All, "All tracks"), (AudioTrackMode.First, "Only the main track"), (AudioTrackMode.Languages, "Only these languages")],
@@ -163,21 +163,20 @@ public partial class MainWindow
         _loading = was;
     }
 
-    /// <summary>Eine Einstellung wurde geändert.</summary>
+    /// <summary>A setting was changed.</summary>
     private void OptionsChanged()
     {
         UpdatePresetBox();
         UpdateOptionStates();
 
-        // Neu geplant wird entprellt …
+        // Replanning is debounced …
         _planDirty = true;
         // Each change moves the timestamp, so rapid edits are planned once after they settle.
-        _planDirtySince = System.DateTime.Now;
+        _planDirtySince = DateTime.Now;
 
-        // … aber nur angestoßen, wenn sich das verwendete GPU-Encoder-Paar
-        // geändert hat.
-        var used = _resolvedFor;
-        if (used.Codec != _options.VideoCodec || used.Hw != _options.HwAccel)
+        // … and the hardware is resolved again only when the codec and GPU encoder pair has
+        // changed.
+        if (_resolvedFor.Codec != _options.VideoCodec || _resolvedFor.Hw != _options.HwAccel)
             _ = ResolveHardwareAsync();
     }
 
@@ -213,28 +212,26 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Ermittelt im Hintergrund den tatsächlich nutzbaren
-    /// Hardware-Encoder für die eingestellte GPU.
+    /// Finds, in the background, the hardware encoder that really works
+    /// for the chosen GPU.
     /// </summary>
     private async Task ResolveHardwareAsync()
     {
         // Does nothing before ffmpeg is ready; InitFFmpegAsync calls this again once it is.
         if (_ff == null || _queue == null) return;
 
-        // Welches Encoder-Paar ist bereits aufgelöst? Bei jeder anderen
-        // Kombination neu ermitteln.
-        var want = (_options.VideoCodec, _options.HwAccel);
+        // The pair that is resolved; any other combination is resolved again.
         // Recorded before the await so that option changes arriving meanwhile for the same pair do
         // not start a second resolution.
-        _resolvedFor = want;
+        _resolvedFor = (_options.VideoCodec, _options.HwAccel);
 
         var version = ++_hwVersion;
         // No GPU test is needed here, but the queue still re-resolves so it drops any previously
         // chosen hardware.
         if (_options.HwAccel == HwAccel.None || _options.VideoCodec == VideoCodec.Copy)
         {
-            // Keine Hardware beteiligt (CPU gewählt oder Copy): nur die
-            // Warteschlange neu ausrichten.
+            // No hardware involved (CPU chosen, or Copy): only the queue
+            // is brought in line.
             HardwareStatus.Text = "";
             await _queue.ResolveHardwareAsync();
             _planDirty = true;
@@ -243,7 +240,7 @@ public partial class MainWindow
 
         HardwareStatus.Text = "Testing the GPU encoder…";
         try { await _queue.ResolveHardwareAsync(); }
-        catch (System.Exception e) { Log.Warn("Hardware detection failed: " + e.Message); }
+        catch (Exception e) { Log.Warn("Hardware detection failed: " + e.Message); }
         // A newer resolution started while this one awaited; its version number is higher, so this
         // stale result must not overwrite the status or the plan.
         if (version != _hwVersion) return;
@@ -252,7 +249,7 @@ public partial class MainWindow
             ? $"⚠ No working GPU encoder for {Planner.DisplayName(_options.VideoCodec)} — the CPU is used."
             : $"✓ Using {FFmpeg.HwName(_queue.ResolvedHardware)}";
         _planDirty = true;
-        _planDirtySince = System.DateTime.MinValue;   // sofort neu planen
+        _planDirtySince = DateTime.MinValue;   // replan at once
     }
 
     #endregion
@@ -289,7 +286,7 @@ public partial class MainWindow
         }
 
         try { await ff.InitAsync(); }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             FFmpegBanner.IsVisible = true;
             FFmpegHelpText.Text = $"{ff.FFmpegPath} could not be started: {e.Message}";
@@ -309,7 +306,7 @@ public partial class MainWindow
         else if (!_queue.IsRunning)
             _queue.FFmpeg = ff;
 
-        // Ungültiges Paar: erzwingt die erneute Ermittlung.
+        // An invalid pair forces the hardware to be resolved again.
         _resolvedFor = ((VideoCodec)(-1), (HwAccel)(-1));
         UpdateOptionStates();
         await ResolveHardwareAsync();
@@ -333,7 +330,7 @@ public partial class MainWindow
             await InitFFmpegAsync();
             StatusText.Text = "ffmpeg is installed. Drop a folder with videos to start.";
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             Log.Error("ffmpeg download failed: " + e);
             await Dialogs.Info(this, "Download failed",
@@ -390,7 +387,7 @@ public partial class MainWindow
     #endregion
 
     // ===================================================================
-    #region Eingaben: Ziehen, Dateien, Ordner, Zuletzt verwendet
+    #region Input: drag and drop, files, folders, recent
 
     private void OnDragOver(object? sender, DragEventArgs e)
     {
@@ -416,7 +413,7 @@ public partial class MainWindow
             await ScanAsync(paths, replace: _queue?.IsRunning != true);
         }
         else
-            // Einzelne Dateien werden immer zur Liste hinzugefügt.
+            // Single files are always added to the list.
             await ScanAsync(paths, replace: false);
     }
 
@@ -434,12 +431,11 @@ public partial class MainWindow
         // The extensions come from the current options. "All files" stays available as a second
         // filter.
         var pattern = _options.ExtensionSet().Select(e => "*" + e).ToList();
-        var suffix = FilePickerFileTypes.All;
         var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Add video files",
             AllowMultiple = true,
-            FileTypeFilter = [new FilePickerFileType("Video files") { Patterns = pattern }, suffix]
+            FileTypeFilter = [new FilePickerFileType("Video files") { Patterns = pattern }, FilePickerFileTypes.All]
         });
         var paths = files.Select(f => f.TryGetLocalPath()).Where(p => p != null).Select(p => p!).ToList();
         if (paths.Count > 0) await ScanAsync(paths, replace: false);
@@ -461,7 +457,7 @@ public partial class MainWindow
         return folders.Count > 0 ? folders[0].TryGetLocalPath() : null;
     }
 
-    private void ShowRecent(Button anchor, List<string> recent, System.Action<string> choose)
+    private void ShowRecent(Button anchor, List<string> recent, Action<string> choose)
     {
         var menu = new MenuFlyout();
         if (recent.Count == 0) menu.Items.Add(new MenuItem { Header = "(no recent folders)", IsEnabled = false });
@@ -480,7 +476,7 @@ public partial class MainWindow
     {
         // Split on ';' to match the "; " join used when filling this box. Surrounding quotes from
         // pasted paths are stripped.
-        var paths = (SourcePath.Text ?? "").Split(';', System.StringSplitOptions.TrimEntries | System.StringSplitOptions.RemoveEmptyEntries)
+        var paths = (SourcePath.Text ?? "").Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
             .Select(p => p.Trim('"')).ToList();
         // An empty box opens the folder picker instead.
         if (paths.Count == 0) { await BrowseSourceAsync(); return; }
@@ -520,7 +516,7 @@ public partial class MainWindow
             }
             else
             {
-                // Dateien-Liste: hinzufügen, Doppelte überspringen.
+                // Add to the source list, skipping duplicates.
                 foreach (var p in paths)
                     if (!_sources.Contains(p, PathUtil.Comparer)) _sources.Add(p);
             }
@@ -546,13 +542,13 @@ public partial class MainWindow
             {
                 // The callback may run off the UI thread and concurrently, hence the atomic
                 // increment.
-                await _queue.ProbeAsync(() => System.Threading.Interlocked.Increment(ref _probeDone), cts.Token);
+                await _queue.ProbeAsync(() => Interlocked.Increment(ref _probeDone), cts.Token);
                 Tick();
                 StatusText.Text = PlanSummary();
             }
         }
         catch (OperationCanceledException) { }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             StatusText.Text = "Scan failed: " + e.Message;
             Log.Error("Scan failed: " + e);
