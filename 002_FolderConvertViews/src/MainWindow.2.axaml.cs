@@ -98,8 +98,8 @@ public partial class MainWindow
 
         // This uses the same fallback as "Copy ffmpeg command", so the dialog and the clipboard
         // show the same text.
-        string? command = job.CommandLine ?? (plan is { Arguments.Count: > 0 } p2 && _ff is not null
-            ? FFmpeg.CommandLine(_ff.FFmpegPath, p2.Arguments) : null);
+        string? command = job.CommandLine ?? (plan is { Arguments.Count: > 0 } && _ff is not null
+            ? FFmpeg.CommandLine(_ff.FFmpegPath, plan.Arguments) : null);
         if (command is not null)
         {
             text.AppendLine();

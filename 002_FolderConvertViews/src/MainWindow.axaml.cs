@@ -36,8 +36,6 @@ public partial class MainWindow : Window
     private readonly List<Action> _uiFromOptions = [];
     private List<string> _sources = [];
 
-    private static Action<object>? SharedCallback;
-
     private bool _loading;
     private bool _viewDirty = true;
     private bool _planDirty;

@@ -223,7 +223,7 @@ public partial class MainWindow : Window
     /// <summary>The “how did it go” banner.</summary>
     private void ShowSummary(bool stopped)
     {
-        List<ConvertJob> jobs = _rows.Select(r => r.Job)!.Where(j => j.Started != null).ToList();
+        List<ConvertJob> jobs = _rows.Select(r => r.Job).Where(j => j.Started != null).ToList();
         if (jobs.Count == 0) return;
 
         List<ConvertJob> done = jobs.Where(j => j.Status == JobStatus.Done).ToList();
@@ -335,7 +335,7 @@ public partial class MainWindow : Window
             OverallProgress.Value = fraction;
 
             var active = _rows.Where(r => r.Status is JobStatus.Running or JobStatus.Paused)
-                              .Select(r => r.Job!).ToList();
+                              .Select(r => r.Job).ToList();
             var line = new System.Text.StringBuilder();
             if (_queue.IsPaused) line.Append("Paused · ");
             line.Append($"{done} of {total} files · {Format.Percent(fraction)}");
@@ -366,10 +366,10 @@ public partial class MainWindow : Window
         var alive = snapshot.ToHashSet();
         // ToList copies the stale rows first, so _rows is not changed while it is being
         // enumerated.
-        foreach (JobRow row in _rows.Where(r => !alive.Contains(r.Job!)).ToList())
+        foreach (JobRow row in _rows.Where(r => !alive.Contains(r.Job)).ToList())
         {
             _rows.Remove(row);
-            _rowMap.Remove(row.Job!);
+            _rowMap.Remove(row.Job);
         }
         // New jobs are appended, so new rows land after the existing ones.
         foreach (ConvertJob job in snapshot.Where(j => !_rowMap.ContainsKey(j)))
@@ -395,12 +395,12 @@ public partial class MainWindow : Window
             // row.
             bool statusOk = filter switch
             {
-                1 => r.Job!.IsRunnable || status is JobStatus.Ready or JobStatus.Queued && r.Job.Plan?.Action is PlanAction.Convert or PlanAction.Remux,
+                1 => r.Job.IsRunnable || status is JobStatus.Ready or JobStatus.Queued && r.Job.Plan?.Action is PlanAction.Convert or PlanAction.Remux,
                 2 => status is JobStatus.Running or JobStatus.Paused,
                 3 => status == JobStatus.Done,
                 4 => status is JobStatus.Failed or JobStatus.Cancelled,
                 5 => status == JobStatus.Skipped,
-                6 => r.Job!.Excluded,
+                6 => r.Job.Excluded,
                 _ => true,
             };
             // The search matches the file name only, case-insensitively.
@@ -474,7 +474,7 @@ public partial class MainWindow : Window
         }
 
         RetryButton.IsEnabled = _rows.Any(r => r.Status is JobStatus.Failed or JobStatus.Cancelled);
-        ClearButton.IsEnabled = _rows.Any(r => r.Job?.IsFinished == true);
+        ClearButton.IsEnabled = _rows.Any(r => r.Job.IsFinished);
         ExportButton.IsEnabled = _rows.Count > 0;
     }
 
@@ -485,7 +485,7 @@ public partial class MainWindow : Window
     {
         var rows = SelectedRows();
         if (rows.Count == 0 || _queue is null) return;
-        _queue.Remove(rows.Select(r => r.Job!));
+        _queue.Remove(rows.Select(r => r.Job));
         SyncRows();
         StatusText.Text = PlanSummary();
     }
