@@ -10,7 +10,7 @@ namespace FolderConvert.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_1
+    private partial class CellBuilders
     {
         public static object BuildPlanTextBlock(IServiceProvider serviceProvider)
         {

@@ -741,14 +741,14 @@ public partial class MainWindow : Window
             Width = new DataGridLength(2, DataGridLengthUnitType.Star),
             MinWidth = 160,
             SortMemberPath = "PlanText",
-            CellTemplate = CellTemplate(XamlClosure_1.BuildPlanTextBlock),
+            CellTemplate = CellTemplate(CellBuilders.BuildPlanTextBlock),
         });
         queueGrid.Columns.Add(new DataGridTemplateColumn
         {
             Header = "Status",
             Width = new DataGridLength(190),
             SortMemberPath = "Status",
-            CellTemplate = CellTemplate(XamlClosure_1.BuildStatusGrid),
+            CellTemplate = CellTemplate(CellBuilders.BuildStatusGrid),
         });
         queueGrid.Columns.Add(new DataGridTextColumn
         {
