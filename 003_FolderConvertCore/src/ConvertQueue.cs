@@ -11,7 +11,7 @@ public sealed class ConvertQueue
     private volatile bool _paused;
 
     /// <summary>Reservations of OUTPUT PATHS (lower-cased) under the queue lock: each output path is
-    /// taken by at most one queued job. Phase-1 replanning evaluates every pending job BEFORE any
+    /// taken by at most one queued job. Replanning evaluates every pending job BEFORE any
     /// conversion has run, so without this two jobs could map to the same name and overwrite each
     /// other. Released when a job finishes or is removed.</summary>
     private readonly Dictionary<string, ConvertJob> _reservedOutputs = new(PathUtil.Comparer);
@@ -133,7 +133,7 @@ public sealed class ConvertQueue
     {
         lock (_sync)
         {
-            // Releases are safe to recompute: nothing has started converting during phase 1.
+            // Releases are safe to recompute: nothing has started converting while planning.
             foreach (var p in _reservedOutputs.Where(kv => kv.Value.Status is JobStatus.Ready or JobStatus.Queued or JobStatus.Skipped).Select(kv => kv.Key).ToList())
                 _reservedOutputs.Remove(p);
             // Jobs are planned in list order, so an earlier job gets first claim on a contested

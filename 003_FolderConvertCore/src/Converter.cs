@@ -275,11 +275,11 @@ public sealed class Converter
     private static void Finalize(ConvertJob job, JobPlan plan, ConvertOptions o)
     {
         // Captured first because the source may be trashed or deleted below.
-        var srcTimes = (File.GetLastWriteTime(job.SourcePath), File.GetCreationTime(job.SourcePath));
+        var srcTimes = (Write: File.GetLastWriteTime(job.SourcePath), Create: File.GetCreationTime(job.SourcePath));
 
         // A file with the output's final name that is NOT the source: a leftover from an earlier run, or a
-        // DIFFERENT file that already owns that exact name (e.g. converting both a2792.mp4 and a2792.mkv into
-        // a2792.mp4 in the in-place mode). Keeping it would silently replace a user's file behind their back —
+        // DIFFERENT file that already owns that exact name (e.g. converting both clip.mp4 and clip.mkv into
+        // clip.mp4 in the in-place mode). Keeping it would silently replace a user's file behind their back —
         // send it to the Trash (recoverable); only the source itself is handled (in the branch below).
         if (!plan.ReplacesSource && File.Exists(plan.OutputPath))
             TrashOrDelete(plan.OutputPath, Path.GetDirectoryName(plan.OutputPath)!, useTrash: true);
@@ -303,10 +303,10 @@ public sealed class Converter
             // An empty sidecar is discarded instead of replacing an existing file.
             if (info.Length == 0) { File.Delete(sc.TempPath); continue; }
             File.Move(sc.TempPath, sc.FinalPath, overwrite: true);
-            if (o.PreserveDates) TrySetTimes(sc.FinalPath, srcTimes.Item1, srcTimes.Item2);
+            if (o.PreserveDates) TrySetTimes(sc.FinalPath, srcTimes.Write, srcTimes.Create);
         }
 
-        if (o.PreserveDates) TrySetTimes(plan.OutputPath, srcTimes.Item1, srcTimes.Item2);
+        if (o.PreserveDates) TrySetTimes(plan.OutputPath, srcTimes.Write, srcTimes.Create);
 
         // The original is removed only after the new file is in place; Keep leaves it
         // untouched.

@@ -38,11 +38,11 @@ public sealed class FolderWatcher : IDisposable
         if (alreadyKnown is not null)
             foreach (var d in alreadyKnown) _reported.Add(d);
 
-        foreach (var mountPoint in _folders)
+        foreach (var folder in _folders)
         {
             try
             {
-                var w = new FileSystemWatcher(mountPoint)
+                var w = new FileSystemWatcher(folder)
                 {
                     IncludeSubdirectories = options().IncludeSubfolders,
                     NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName
@@ -60,7 +60,7 @@ public sealed class FolderWatcher : IDisposable
             }
             catch (Exception ex)
             {
-                Log.Warn($"Folder watcher could not start for {mountPoint}: {ex.Message} — using periodic rescans only");
+                Log.Warn($"Folder watcher could not start for {folder}: {ex.Message} — using periodic rescans only");
             }
         }
 

@@ -214,8 +214,7 @@ public sealed class MediaInfo
     private static double Double(JsonElement e, string name)
     {
         if (e.ValueKind != JsonValueKind.Object) return 0;
-        JsonElement v = default;
-        var found = e.TryGetProperty(name, out v);
+        var found = e.TryGetProperty(name, out var v);
         if (!found && name == "BPS")   // matroska has BPS-eng etc. tags
         {
             foreach (var p in e.EnumerateObject())

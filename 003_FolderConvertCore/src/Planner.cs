@@ -250,7 +250,7 @@ public static class Planner
             if (o.MaxResolution > 0 && video.Width > 0 && video.Height > 0)
             {
                 targetSize = FitInto(video.Width, video.Height, o.MaxResolution);
-                scale = targetSize.Item1 != video.Width || targetSize.Item2 != video.Height;
+                scale = targetSize.Width != video.Width || targetSize.Height != video.Height;
             }
             deinterlace = o.Deinterlace && video.IsInterlaced;
             // H.264 and AMF output is always 8-bit, so HDR sources need tone mapping there. AMF
@@ -334,14 +334,13 @@ public static class Planner
         // ---- subtitles ----
         var sourceSubs = info.Subtitles.ToList();
         var subPlan = new List<(StreamInfo stream, string action)>();
-        var wantsText = o.Subtitles is SubtitleMode.KeepAndExtract or SubtitleMode.Extract;
-        var sidecarRequested = wantsText;
+        var sidecarRequested = o.Subtitles is SubtitleMode.KeepAndExtract or SubtitleMode.Extract;
         var wantsKeep = o.Subtitles is SubtitleMode.Keep or SubtitleMode.KeepAndExtract;
         var sidecarSources = new List<StreamInfo>();
         var dropped = 0;
         // Counts MKV tracks in formats outside MkvSubtitleCodecs, separately from picture subs
         // left out of MP4/MOV/WebM.
-        var dropped2 = 0;
+        var droppedUnsupported = 0;
         foreach (var s in sourceSubs)
         {
             // Text subs are extracted to sidecar .srt files. Picture subs (PGS/VobSub/DVB)
@@ -360,7 +359,7 @@ public static class Planner
                     // copied.
                     if (s.Codec == "mov_text") subPlan.Add((s, "srt"));
                     else if (MkvSubtitleCodecs.Contains(s.Codec)) subPlan.Add((s, "copy"));
-                    else { dropped2++; continue; }
+                    else { droppedUnsupported++; continue; }
                     break;
                 case Container.Mp4:
                 case Container.Mov:
@@ -376,17 +375,16 @@ public static class Planner
             }
         }
         if (dropped > 0) warnings.Add($"{dropped} picture subtitle track(s) (PGS/VobSub) cannot be stored in {container.ToString().ToUpperInvariant()} and are left out — choose MKV to keep them");
-        if (dropped2 > 0) warnings.Add($"{dropped2} subtitle track(s) in an unsupported format are left out");
+        if (droppedUnsupported > 0) warnings.Add($"{droppedUnsupported} subtitle track(s) in an unsupported format are left out");
 
         // ---- feasibility ----
         var allCopy = videoCopy && audioPlan.All(a => a.copy) && subPlan.All(s => s.action == "copy");
         var noSubExtract = sidecarSources.Count == 0;
-        var sameExt = sameContainerName;
         var outPath = OutputPathFor(info.Path, sourceRoot, o, out var replaces);
 
         // A compatible file is skipped only when writing next to the original. Copying into a
         // separate folder still produces a file.
-        if (allCopy && sameExt && noSubExtract && o.SkipCompatible && o.OutputLocation == OutputLocation.NextToOriginal)
+        if (allCopy && sameContainerName && noSubExtract && o.SkipCompatible && o.OutputLocation == OutputLocation.NextToOriginal)
             return JobPlan.Skip("Already in the target format", "");
 
         // The full-batch simulation passes a "taken" test because nothing on disk
@@ -471,7 +469,7 @@ public static class Planner
                     "zscale=p=bt709,tonemap=tonemap=hable:desat=0," +
                     "zscale=t=bt709:m=bt709:r=tv");
             if (scale)
-                vfParts.Add($"scale={targetSize.Item1}:{targetSize.Item2}:flags=bicubic");
+                vfParts.Add($"scale={targetSize.Width}:{targetSize.Height}:flags=bicubic");
             // The pixel format step always goes last, after deinterlace, tone mapping and scaling.
             // For VA-API it ends in hwupload, so every filter before it still runs on software
             // frames.
@@ -501,7 +499,7 @@ public static class Planner
                 videoDesc.Append($" ({video.PixelFormat} → {(keep10 ? "10-bit" : "8-bit")} 4:2:0)");
             if (keep10) videoDesc.Append(" 10-bit");
             if (hwUsed != HwAccel.None) videoDesc.Append($" ({FFmpeg.HwName(hwUsed)})");
-            if (scale) videoDesc.Append($" {targetSize.Item1}×{targetSize.Item2}");
+            if (scale) videoDesc.Append($" {targetSize.Width}×{targetSize.Height}");
             if (deinterlace) videoDesc.Append(", deinterlaced");
             if (toneMap) videoDesc.Append(", HDR→SDR");
             notes.Add(videoDesc.ToString());
@@ -626,7 +624,7 @@ public static class Planner
 
         var action = remuxOnly ? PlanAction.Remux : PlanAction.Convert;
         if (remuxOnly)
-            notes.Insert(0, sameExt ? "Copy (already compatible)" : "Remux");
+            notes.Insert(0, sameContainerName ? "Copy (already compatible)" : "Remux");
         if (replaces) notes.Add("replaces original");
 
         return new JobPlan
@@ -746,12 +744,12 @@ public static class Planner
             _ => hw switch
             {
                 // NVENC: cq works like crf (with -b:v 0)
-                HwAccel.Nvenc => NVENC(enc, target, o, tenBit),
+                HwAccel.Nvenc => NvencArgs(enc, target, o, tenBit),
                 HwAccel.Qsv => ["-c:v", enc, "-preset", S(sp, "veryfast", "faster", "medium", "slow", "veryslow"),
                                 "-global_quality", I(target == VideoCodec.H264 ? Q(q, 18, 21, 23, 26, 29) : Q(q, 20, 23, 25, 28, 31)),
                                 "-look_ahead", "0"],
                 // AMF: constant QP per frame type.
-                HwAccel.Amf => AMF(enc, target, o),
+                HwAccel.Amf => AmfArgs(enc, target, o),
                 // VideoToolbox has no CRF; -q:v 0-100
                 HwAccel.VideoToolbox => ["-c:v", enc, "-q:v", I(Q(q, 75, 68, 62, 56, 50)), "-allow_sw", "1",
                                          .. target == VideoCodec.Hevc ? new[] { "-profile:v", tenBit ? "main10" : "main" } : new[] { "-profile:v", "high" }],
@@ -761,7 +759,7 @@ public static class Planner
         };
     }
 
-    private static List<string> NVENC(string enc, VideoCodec target, ConvertOptions o, bool tenBit)
+    private static List<string> NvencArgs(string enc, VideoCodec target, ConvertOptions o, bool tenBit)
     {
         var q = o.Quality;
         int cq = target switch
@@ -781,7 +779,7 @@ public static class Planner
         return a;
     }
 
-    private static List<string> AMF(string enc, VideoCodec target, ConvertOptions o)
+    private static List<string> AmfArgs(string enc, VideoCodec target, ConvertOptions o)
     {
         var q = o.Quality;
         var qp = target == VideoCodec.H264 ? Q(q, 18, 21, 23, 26, 29) : Q(q, 20, 23, 25, 28, 31);

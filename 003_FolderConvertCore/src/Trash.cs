@@ -63,8 +63,8 @@ public static class Trash
         // Drop duplicates and anything nested inside another selected path (a file inside a selected
         // folder would otherwise be moved twice and the second move would fail because it is gone).
         List<(string Path, bool IsDir)> tops = DistinctTopLevel(paths)
-            .Select(p => (p, Directory.Exists(p)))
-            .Where(x => x.Item2 || File.Exists(x.Item1))
+            .Select(p => (Path: p, IsDir: Directory.Exists(p)))
+            .Where(x => x.IsDir || File.Exists(x.Path))
             .ToList();
         // None of the selected paths still exists, so an empty list is returned and no backup
         // folder is made.
