@@ -8,7 +8,7 @@ namespace FolderConvert.Cli;
 /// closure that's replayed on top of the chosen preset, so a flag only has to say what it
 /// does and can't drift out of sync with the full option list.
 /// <code>fconvert "D:\video" -o "E:\Converted" --replace
-///   fconvert "D:\video" --preset mp4-hevc --hw nvenc --no-smart -o "E:\Converted" -c mp4
+///   fconvert "D:\video" --preset streaming-hevc --hw nvenc --no-smart -o "E:\Converted" -c mp4
 ///   fconvert "D:\video" -o "E:\Out" --watch
 ///   fconvert "D:\video" -o "E:\Out" -n</code></summary>
 internal sealed class CliArgs

@@ -284,7 +284,7 @@ internal static class Program
         if (Log.Enabled) Console.WriteLine("Log: " + Log.CurrentFile);
         if (a.ReportFile is not null) { Report.WriteCsv(a.ReportFile, jobs); Console.WriteLine("Report: " + Path.GetFullPath(a.ReportFile)); }
         // A run stopped with Ctrl+C never triggers the --when-done sleep or shutdown.
-        if (!ct.IsCancellationRequested) FolderConvert.Core.PowerActions.Run(a.WhenDone);
+        if (!ct.IsCancellationRequested) PowerActions.Run(a.WhenDone);
         // Cancellation outranks failures, so a cancelled run with failed files still returns 130,
         // not 1.
         return ct.IsCancellationRequested ? ExitCancelled : failed.Count > 0 ? ExitFailures : ExitOk;
