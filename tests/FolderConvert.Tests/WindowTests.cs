@@ -292,7 +292,7 @@ public class WindowTests
         var dir = NewDir("ui-watch");
         var source = Avi(Path.Join(NewDir("ui-watch-src"), "new.avi"));
         var w = Open(dir);
-        await Until(() => Status(w).StartsWith("No video files found"));
+        await Until(() => AppSettings.Load().RecentFolders.FirstOrDefault() == Path.GetFullPath(dir));
         C<ToggleButton>(w, "WatchToggle").IsChecked = true;
         await Until(() => C<Button>(w, "StopButton").IsEnabled);
         File.Copy(source, Path.Join(dir, "new.avi"));
